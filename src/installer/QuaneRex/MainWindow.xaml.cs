@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         _state.ResultTitle = string.Empty;
         _state.ResultBody = string.Empty;
         _state.ErrorText = string.Empty;
-        _state.Stage = InstallerStage.Options;
+        _state.Stage = _appMode == AppMode.Uninstall ? InstallerStage.Welcome : InstallerStage.Options;
     }
 
     private bool HasExistingInstall()
