@@ -59,10 +59,15 @@ public static class InstallerPaths
             foreach (var subKeyName in uninstallRoot.GetSubKeyNames())
             {
                 using var subKey = uninstallRoot.OpenSubKey(subKeyName, false);
-                var displayName = subKey?.GetValue("DisplayName") as string;
+                if (subKey == null)
+                {
+                    continue;
+                }
+
+                var displayName = subKey.GetValue("DisplayName") as string;
                 if (displayName is not null && displayName.Contains(AppDirectoryName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return subKey!.GetValue("InstallLocation") as string;
+                    return subKey.GetValue("InstallLocation") as string;
                 }
             }
         }
