@@ -43,6 +43,8 @@ public class WorkflowTests
         Assert.Equal(appended, InstallerPaths.EnsureAppInstallDirectory(appended));
         Assert.Equal(Path.Combine(picked, "velralinclaw"), InstallerPaths.EnsureAppInstallDirectory(Path.Combine(picked, "velralinclaw")));
         Assert.Equal(defaultPath, InstallerPaths.EnsureAppInstallDirectory(" "));
+        var root = Path.GetPathRoot(LocalAppData)!;
+        Assert.Equal(Path.Combine(root, "VelralinClaw"), InstallerPaths.EnsureAppInstallDirectory(root));
 
         Directory.CreateDirectory(defaultPath);
         Assert.Null(InstallerPaths.DetectExistingInstallPath());

@@ -20,7 +20,7 @@ public static class InstallerPaths
             return GetDefaultInstallPath();
         }
 
-        var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         if (string.Equals(Path.GetFileName(fullPath), AppDirectoryName, StringComparison.OrdinalIgnoreCase))
         {
             return fullPath;
