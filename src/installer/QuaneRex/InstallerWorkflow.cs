@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.Win32;
-using System.Threading.Tasks;
 
 namespace QuaneRex;
 

@@ -1,8 +1,6 @@
-using System.Runtime;
 using System.ComponentModel;
 using Microsoft.Win32;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
 

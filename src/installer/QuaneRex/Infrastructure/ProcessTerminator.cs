@@ -1,4 +1,3 @@
-using System.Runtime;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
