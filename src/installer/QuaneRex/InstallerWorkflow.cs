@@ -481,7 +481,7 @@ public sealed class InstallerWorkflow
                 extracted += bytesRead;
 
                 var fraction = (double)extracted / total;
-                var mappedProgress = progressStart + (int)(((double)(progressEnd - progressStart)) * Math.Min(1.0, fraction));
+                var mappedProgress = progressStart + (int)((progressEnd - progressStart) * Math.Min(1.0, fraction));
                 if (mappedProgress > lastProgress)
                 {
                     lastProgress = mappedProgress;

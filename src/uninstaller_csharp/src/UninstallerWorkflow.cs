@@ -97,8 +97,7 @@ public class UninstallerWorkflow
                 tickCount++;
                 // 指数曲线：初期更新快，后期减慢
                 var exponentialProgress = startPercent + (endPercent - startPercent) * (1 - Math.Pow(0.95, tickCount));
-                int progress = (int)exponentialProgress;
-                state.ProgressPercent = Math.Min(endPercent, progress);
+                state.ProgressPercent = Math.Min(endPercent, (int)exponentialProgress);
 
                 state.DetailText = "正在删除应用程序文件...";
                 try
